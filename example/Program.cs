@@ -106,6 +106,15 @@ namespace TrekDrive.Example
                 case "core":
                     Act(Module<SW_ModuleWarpCore>(), "Toggle Warp Core");
                     break;
+                case "charge":
+                    Coils(words).ForEach(coil => Click(coil, "Charge Warp Coils"));
+                    break;
+                case "discharge":
+                    Coils(words).ForEach(coil => Click(coil, "Discharge Warp Coils"));
+                    break;
+                case "check":
+                    Act(Module<SW_ModuleWarpGenerator>(), "Check Ready Status");
+                    break;
                 case "status":
                     Status();
                     break;
@@ -123,6 +132,18 @@ namespace TrekDrive.Example
                 module.GetType().GetMethod("FixedUpdate", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(module, null);
             }
             HighLogic.CurrentGame.UniversalTime += TimeWarp.fixedDeltaTime;
+        }
+
+        private List<SW_ModuleWarpCoil> Coils(string[] words)
+        {
+            // Coil K is the K-th coil part, counted from 1.
+            var coils = ship.parts.SelectMany(p => p.FindModulesImplementing<SW_ModuleWarpCoil>()).ToList();
+            return words.Length > 1 ? new List<SW_ModuleWarpCoil> { coils[int.Parse(words[1]) - 1] } : coils;
+        }
+
+        private static void Click(PartModule module, string guiName)
+        {
+            module.Events.Find(e => e.guiName == guiName).Invoke();
         }
 
         private static void Act(PartModule module, string guiName)

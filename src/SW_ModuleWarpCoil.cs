@@ -173,9 +173,10 @@ namespace TrekDrive
                     chargeWarpCoils = false;
                 }
 
-                // Charging stops once the counter reaches warpPlasmaNeeded. Starting a charge
-                // again is blocked while percentCharged is at 100 or more.
-                if (warpPlasma >= warpPlasmaNeeded)
+                // Charging stops once the counter reaches warpPlasmaNeeded. The float steps add up
+                // to a rounding error short of it, so half a step short counts as reached. Starting
+                // a charge again is blocked while percentCharged is at 100 or more.
+                if (warpPlasma >= warpPlasmaNeeded - warpPlasmaConsumed * TimeWarp.fixedDeltaTime / 2)
                 {
                     coilCharged = true;
                     chargeWarpCoils = false;
@@ -195,7 +196,7 @@ namespace TrekDrive
                 // Discharge uses the same rate as charging, so with the defaults it removes 0.04%
                 // per 0.02 s tick.
                 float dischargeVal = 100f * warpPlasmaConsumed * TimeWarp.fixedDeltaTime / warpPlasmaNeeded;
-                percentCharged -= dischargeVal;
+                percentCharged = Math.Max(percentCharged - dischargeVal, 0f);
 
                 //change texture glow as coil charges
                 newNormalizedTime = (float)(percentCharged / 100f);

@@ -1,20 +1,12 @@
-using System.Linq;
 using TrekDrive.Example;
 using UnityEngine;
 using Xunit;
-
-// The modules share the stand-in's static state, so no two tests may run at once.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+using static TrekDrive.Tests.Player;
 
 namespace TrekDrive.Tests
 {
     public class WarpCoreTests
     {
-        internal static double[] Amounts(Part part)
-        {
-            return part.Resources.Select(r => System.Math.Round(r.amount, 3)).ToArray();
-        }
-
         [Fact]
         public void ActiveCoreConvertsFuelAndHumsUntilToggledOff()
         {
