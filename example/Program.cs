@@ -115,6 +115,25 @@ namespace TrekDrive.Example
                 case "check":
                     Act(Module<SW_ModuleWarpGenerator>(), "Check Ready Status");
                     break;
+                case "drive":
+                    Act(Module<SW_ModuleWarpGenerator>(), "Toggle Warp Drive");
+                    break;
+                case "orbitmode":
+                    Act(Module<SW_ModuleWarpGenerator>(), "Toggle Orbit Mode");
+                    break;
+                case "warp":
+                    // Like the game's slider, it keeps the value between its minValue and maxValue.
+                    var slider = Module<SW_ModuleWarpGenerator>().Fields.Find(f => f.guiName == "Warp Factor Selection");
+                    var range = (UI_FloatRange)slider.uiControlFlight;
+                    slider.value = Math.Min(Math.Max(Number(words[1]), range.minValue), range.maxValue);
+                    break;
+                case "throttle":
+                    FlightInputHandler.state.mainThrottle = Number(words[1]);
+                    break;
+                case "timewarp":
+                    TimeWarp.WarpMode = TimeWarp.Modes.LOW;
+                    TimeWarp.CurrentRateIndex = int.Parse(words[1]);
+                    break;
                 case "status":
                     Status();
                     break;
@@ -179,6 +198,11 @@ namespace TrekDrive.Example
                 }
             }
             Console.WriteLine("ship: orbital speed " + Show(ship.orbit.vel.magnitude) + " m/s, radius " + Show(ship.orbit.radius) + " m, floating origin shifted " + Show(FloatingOrigin.distanceShifted) + " m");
+        }
+
+        private static float Number(string word)
+        {
+            return float.Parse(word, CultureInfo.InvariantCulture);
         }
 
         private static string Show(object value)
