@@ -90,6 +90,29 @@ namespace TrekDrive.Example
             }
         }
 
+        private void Reload()
+        {
+            // As on a quickload: save the modules and the resources, build the ship afresh on the
+            // same orbit, load the saved values into it and start it again.
+            var nodes = Modules.Select(module =>
+            {
+                var node = new ConfigNode();
+                module.Save(node);
+                return node;
+            }).ToList();
+            var amounts = ship.parts.SelectMany(p => p.Resources).Select(r => r.amount).ToList();
+            Build(ship.orbit);
+            foreach (var (resource, amount) in ship.parts.SelectMany(p => p.Resources).Zip(amounts))
+            {
+                resource.amount = amount;
+            }
+            foreach (var (module, node) in Modules.Zip(nodes))
+            {
+                module.Load(node);
+            }
+            Start();
+        }
+
         public void Run(string line)
         {
             var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -133,6 +156,9 @@ namespace TrekDrive.Example
                 case "timewarp":
                     TimeWarp.WarpMode = TimeWarp.Modes.LOW;
                     TimeWarp.CurrentRateIndex = int.Parse(words[1]);
+                    break;
+                case "reload":
+                    Reload();
                     break;
                 case "status":
                     Status();

@@ -7,7 +7,7 @@ namespace TrekDrive.Tests
 {
     public class WarpCoilTests
     {
-        private static string State(SW_ModuleWarpCoil coil)
+        internal static string State(SW_ModuleWarpCoil coil)
         {
             var glow = coil.part.GetPartRenderers()[0].material.GetColor("_EmissiveColor").r;
             return coil.chargeStatus + " " + Math.Round(coil.percentCharged, 3) + " " + Math.Round(glow, 3);
