@@ -11,8 +11,6 @@ namespace TrekDrive.Example
     public class Flight
     {
         public Vessel ship;
-        public CelestialBody sun;
-        public CelestialBody planet;
         public CelestialBody moon;
         private readonly bool withCore;
 
@@ -25,8 +23,8 @@ namespace TrekDrive.Example
             TimeWarp.CurrentRateIndex = 0;
             FlightInputHandler.state = new FlightCtrlState();
             FloatingOrigin.distanceShifted = 0;
-            sun = new CelestialBody { Radius = 3e8, gravParameter = 1e18 };
-            planet = Body(600000, 3.5316e12, sun, 1.5e10);
+            var sun = new CelestialBody { Radius = 3e8, gravParameter = 1e18 };
+            var planet = Body(600000, 3.5316e12, sun, 1.5e10);
             moon = Body(200000, 6e10, planet, 1.2e7);
             FlightGlobals.Bodies = new List<CelestialBody> { sun, planet, moon };
             Build(Orbit(planet, 700000, 2500));
