@@ -33,9 +33,14 @@ namespace TrekDrive.Example
 
         public IEnumerable<PartModule> Modules => ship.parts.SelectMany(p => p.Modules);
 
+        public List<T> ModulesOf<T>() where T : class
+        {
+            return ship.parts.SelectMany(p => p.FindModulesImplementing<T>()).ToList();
+        }
+
         public T Module<T>(int index = 0) where T : class
         {
-            return ship.parts.SelectMany(p => p.FindModulesImplementing<T>()).ElementAt(index);
+            return ModulesOf<T>()[index];
         }
 
         public static Orbit Orbit(CelestialBody body, double radius, double speed)
@@ -180,7 +185,7 @@ namespace TrekDrive.Example
         private List<SW_ModuleWarpCoil> Coils(string[] words)
         {
             // Coil K is the K-th coil part, counted from 1.
-            var coils = ship.parts.SelectMany(p => p.FindModulesImplementing<SW_ModuleWarpCoil>()).ToList();
+            var coils = ModulesOf<SW_ModuleWarpCoil>();
             return words.Length > 1 ? new List<SW_ModuleWarpCoil> { coils[int.Parse(words[1]) - 1] } : coils;
         }
 
