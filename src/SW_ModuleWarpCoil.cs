@@ -23,6 +23,7 @@ namespace TrekDrive
         [KSPField]
         public double maxWarp = 1f;
 
+        [KSPField(isPersistant = true)]
         private double warpPlasma = 0f;
         /// <summary>
         /// Resource ids are looked up when the module is constructed, so the WarpPlasma and
@@ -99,10 +100,10 @@ namespace TrekDrive
         {
             if (HighLogic.LoadedSceneIsFlight)
             {
-                // These follow the active vessel, not this part's own vessel, so the part scans
-                // below run over whatever craft has focus.
-                throttle = FlightGlobals.ActiveVessel.ctrlState.mainThrottle;
-                ship = FlightGlobals.ActiveVessel;
+                // These follow this part's own vessel, so the part scans below run over its own
+                // craft whether or not it has focus.
+                throttle = vessel.ctrlState.mainThrottle;
+                ship = vessel;
             }
 
             //charge warp coils
@@ -150,12 +151,11 @@ namespace TrekDrive
                 if (warpPlasmaAmnt > 0)
                 {
                     var reqPlasma2 = warpPlasmaConsumed * TimeWarp.fixedDeltaTime;
-                    // This request and the negative one below cancel out, so the vessel's
-                    // WarpPlasma total stays the same over the tick; the charge lives only in
-                    // warpPlasma.
+                    // The WarpPlasma drawn here goes into warpPlasma, and the same amount of
+                    // LqdDeuterium is given back to the vessel below.
                     vessel.RequestResource(part, warpPlasmaID, reqPlasma2, true);
                     //return the propellant used too
-                    part.RequestResource(warpPlasmaID, -reqPlasma2, ResourceFlowMode.ALL_VESSEL, true);
+                    part.RequestResource(deutID, -reqPlasma2, ResourceFlowMode.ALL_VESSEL, true);
 
                     warpPlasma += reqPlasma2;
                     // With the defaults and a 0.02 s step, each tick adds 5 * 0.02 = 0.1 plasma,

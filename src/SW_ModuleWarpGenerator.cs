@@ -129,6 +129,7 @@ namespace TrekDrive
 
         public override void OnLoad(ConfigNode node) //only calls once each time a vehicle is spawned flight
         {
+            base.OnLoad(node);
             if (HighLogic.LoadedSceneIsFlight)
             {
                 EnforceNacelleReq();
@@ -223,9 +224,8 @@ namespace TrekDrive
                 {
                     if (modules[j] is SW_ModuleWarpCoil)
                     {
-                        // Each coil module found makes the code read the part's first coil module,
-                        // so a part holding several coil modules is counted once per module.
-                        if (FlightGlobals.ActiveVessel.parts[i].FindModulesImplementing<SW_ModuleWarpCoil>().First().coilCharged) {
+                        // Each coil module is counted by its own charge.
+                        if (((SW_ModuleWarpCoil)modules[j]).coilCharged) {
                             numCoilsCharged++;
                         }
                     }
@@ -311,6 +311,7 @@ namespace TrekDrive
                 // Orbit placement runs only if the ship was under thrust when charge ran out.
                 if (throttle > 0f) {
                     Disengage();
+                    previousThrotState = 0.0f;
                 }
                 driveActive = false;
                 Shutdown();
@@ -334,7 +335,8 @@ namespace TrekDrive
                     // Raising the warp factor scales the throttle down so their product stays put.
                     // For example, going from 2 to 4 at throttle 1 sets the throttle to 0.5,
                     // keeping the product at 2.
-                    FlightInputHandler.state.mainThrottle = (lastSelectedWarp / selectedWarp) * throttle;
+                    // The scaled throttle is used from this tick on.
+                    FlightInputHandler.state.mainThrottle = throttle = (lastSelectedWarp / selectedWarp) * throttle;
                 }
 
                 //launch ship, handled by throttle param
@@ -362,8 +364,9 @@ namespace TrekDrive
                 }
 
                 // Keeping the last non-zero throttle is what lets the block below detect the
-                // throttle returning to zero.
-                previousThrotState = throttle; //used to drain the coil
+                // throttle returning to zero; a drive that shut itself down above keeps 0, as it
+                // has already dropped out.
+                previousThrotState = driveActive ? throttle : 0.0f; //used to drain the coil
             }
 
 

@@ -20,5 +20,13 @@ namespace TrekDrive.Tests
             Play(flight, "drive", "throttle 1", "run 1");
             Assert.True(FloatingOrigin.distanceShifted > 40000);
         }
+
+        [Fact]
+        public void AHalfChargedCoilResumesItsChargeAfterAReload()
+        {
+            var flight = new Flight();
+            Play(flight, "core", "run 100", "charge", "run 1250", "reload", "charge", "run 1");
+            Assert.Equal(50.04, flight.Module<SW_ModuleWarpCoil>().percentCharged, 3);
+        }
     }
 }

@@ -19,7 +19,8 @@ namespace TrekDrive.Tests
             var flight = new Flight();
             Play(flight, "core", "run 100", "charge", "run 1250");
             Assert.Equal("Charging... 50 0.5", State(flight.Module<SW_ModuleWarpCoil>(1)));
-            Assert.Equal(270, Amounts(flight.Module<SW_ModuleWarpCore>().part)[2]);
+            // The two coils draw the 0.2 WarpPlasma a tick that the core makes, and give it back as LqdDeuterium.
+            Assert.Equal(new[] { 8.65, 10, 20, 1000 }, Amounts(flight.Module<SW_ModuleWarpCore>().part));
 
             Assert.Contains("[TrekDrive] Coil Charged.", Play(flight, "run 1250"));
             Assert.Equal("Charged 100 1", State(flight.Module<SW_ModuleWarpCoil>(1)));

@@ -83,16 +83,27 @@ namespace TrekDrive.Tests
             Assert.Equal(0, FloatingOrigin.distanceShifted);
 
             flight = Ready();
+            Play(flight, "core", "drive", "throttle 1", "run 1");
             flight.Module<SW_ModuleWarpCore>().part.Resources[3].amount = 40;
-            var output = Play(flight, "core", "drive", "throttle 1", "run 1");
+            var output = Play(flight, "run 1");
             Assert.Contains("WARP DRIVE DEACTIVATED - NOT ENOUGH ELECTRIC CHARGE!", output);
             Assert.False(flight.Module<SW_ModuleWarpGenerator>().driveActive);
+            CuttingTheThrottleLeavesTheOrbit(flight);
 
             flight = Ready();
             output = Play(flight, "drive", "throttle 1", "run 1000");
             Assert.Contains("NOT ENOUGH WARP PLASMA!", output);
             Assert.Contains("WARP COILS DISCHARGED - CANNOT GO TO WARP!", output);
             Assert.False(flight.Module<SW_ModuleWarpGenerator>().driveActive);
+            CuttingTheThrottleLeavesTheOrbit(flight);
+        }
+
+        /// <summary>The drive has already dropped out, so the orbit the ship has moved on to stays.</summary>
+        private static void CuttingTheThrottleLeavesTheOrbit(Flight flight)
+        {
+            flight.ship.orbit.vel = new Vector3d(0, 2500, 0);
+            Play(flight, "throttle 0", "run 1");
+            Assert.Equal(2500, flight.ship.orbit.vel.magnitude, 1e-6);
         }
     }
 }
