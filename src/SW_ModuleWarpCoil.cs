@@ -88,7 +88,7 @@ namespace TrekDrive
                 {
                     // Restores the emissive glow from the saved percentage, but only when the
                     // saved status is "Charged".
-                    var newNormalizedTime2 = (float)(percentCharged / 100f);
+                    var newNormalizedTime2 = percentCharged / 100f;
                     Color tempColor = new Color(newNormalizedTime2, newNormalizedTime2, newNormalizedTime2);
                     part.GetPartRenderers().FirstOrDefault().material.SetColor("_EmissiveColor", tempColor);
                     coilCharged = true;
@@ -163,7 +163,7 @@ namespace TrekDrive
                     percentCharged = (float)warpPlasma / warpPlasmaNeeded * 100f;
 
                     //change texture glow as coil charges
-                    newNormalizedTime = (float)(percentCharged / 100f);
+                    newNormalizedTime = percentCharged / 100f;
                     Color tempColor = new Color(newNormalizedTime, newNormalizedTime, newNormalizedTime);
                     part.GetPartRenderers().FirstOrDefault().material.SetColor("_EmissiveColor", tempColor);
                 }
@@ -199,7 +199,7 @@ namespace TrekDrive
                 percentCharged = Math.Max(percentCharged - dischargeVal, 0f);
 
                 //change texture glow as coil charges
-                newNormalizedTime = (float)(percentCharged / 100f);
+                newNormalizedTime = percentCharged / 100f;
                 Color tempColor = new Color(newNormalizedTime, newNormalizedTime, newNormalizedTime);
                 part.GetPartRenderers().FirstOrDefault().material.SetColor("_EmissiveColor", tempColor);
 
