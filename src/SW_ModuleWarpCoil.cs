@@ -42,7 +42,7 @@ namespace TrekDrive
         public string chargeStatus = "Not Charging";
         [KSPField(groupName = "CoilPAW", guiName = "Charge Percentage", isPersistant = true, guiActiveEditor = false, guiActive = true)]
         public float percentCharged = 0f;
-        private float newNormalizedTime;
+        private float glowLevel;
         private float throttle;
         private Vessel ship;
 
@@ -88,8 +88,8 @@ namespace TrekDrive
                 {
                     // Restores the emissive glow from the saved percentage, but only when the
                     // saved status is "Charged".
-                    var newNormalizedTime2 = percentCharged / 100f;
-                    Color tempColor = new Color(newNormalizedTime2, newNormalizedTime2, newNormalizedTime2);
+                    var savedGlowLevel = percentCharged / 100f;
+                    Color tempColor = new Color(savedGlowLevel, savedGlowLevel, savedGlowLevel);
                     part.GetPartRenderers().FirstOrDefault().material.SetColor("_EmissiveColor", tempColor);
                     coilCharged = true;
                 }
@@ -163,8 +163,8 @@ namespace TrekDrive
                     percentCharged = (float)warpPlasma / warpPlasmaNeeded * 100f;
 
                     //change texture glow as coil charges
-                    newNormalizedTime = percentCharged / 100f;
-                    Color tempColor = new Color(newNormalizedTime, newNormalizedTime, newNormalizedTime);
+                    glowLevel = percentCharged / 100f;
+                    Color tempColor = new Color(glowLevel, glowLevel, glowLevel);
                     part.GetPartRenderers().FirstOrDefault().material.SetColor("_EmissiveColor", tempColor);
                 }
                 else
@@ -199,8 +199,8 @@ namespace TrekDrive
                 percentCharged = Math.Max(percentCharged - dischargeVal, 0f);
 
                 //change texture glow as coil charges
-                newNormalizedTime = percentCharged / 100f;
-                Color tempColor = new Color(newNormalizedTime, newNormalizedTime, newNormalizedTime);
+                glowLevel = percentCharged / 100f;
+                Color tempColor = new Color(glowLevel, glowLevel, glowLevel);
                 part.GetPartRenderers().FirstOrDefault().material.SetColor("_EmissiveColor", tempColor);
 
                 if (percentCharged <= 0)
