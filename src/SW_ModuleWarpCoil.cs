@@ -150,14 +150,14 @@ namespace TrekDrive
                 //charge coils with warp plasma
                 if (warpPlasmaAmnt > 0)
                 {
-                    var reqPlasma2 = warpPlasmaConsumed * TimeWarp.fixedDeltaTime;
+                    var reqPlasma = warpPlasmaConsumed * TimeWarp.fixedDeltaTime;
                     // The WarpPlasma drawn here goes into warpPlasma, and the same amount of
                     // LqdDeuterium is given back to the vessel below.
-                    vessel.RequestResource(part, warpPlasmaID, reqPlasma2, true);
+                    vessel.RequestResource(part, warpPlasmaID, reqPlasma, true);
                     //return the propellant used too
-                    part.RequestResource(deutID, -reqPlasma2, ResourceFlowMode.ALL_VESSEL, true);
+                    part.RequestResource(deutID, -reqPlasma, ResourceFlowMode.ALL_VESSEL, true);
 
-                    warpPlasma += reqPlasma2;
+                    warpPlasma += reqPlasma;
                     // With the defaults and a 0.02 s step, each tick adds 5 * 0.02 = 0.1 plasma,
                     // which is 0.1 / 250 * 100 = 0.04%. A full charge takes 2500 ticks.
                     percentCharged = (float)warpPlasma / warpPlasmaNeeded * 100f;
