@@ -249,7 +249,7 @@ namespace TrekDrive
                     }
                 }
             }
-            double temp, cap;
+            double partPlasmaMaxAmnt, partPlasmaAmnt;
 
             //heat coil if drive is ACTIVATED
             if (HighLogic.LoadedSceneIsFlight && throttle > 0 && isDriveActive && coilCharged) { //added extra condition in case player charged coil but elects to never use
@@ -271,8 +271,8 @@ namespace TrekDrive
                 part.temperature += (warpMult * 2) * (Math.Exp(3 * ((shipWarp * throttle) - shipWarp))) * (1 - coilEfficiency);
 
                 //discharge coils as they produce warp
-                part.GetConnectedResourceTotals(warpPlasmaID, ResourceFlowMode.NO_FLOW, out cap, out temp, false);
-                if (cap < warpPlasmaConsumed * throttle * TimeWarp.fixedDeltaTime) {
+                part.GetConnectedResourceTotals(warpPlasmaID, ResourceFlowMode.NO_FLOW, out partPlasmaAmnt, out partPlasmaMaxAmnt, false);
+                if (partPlasmaAmnt < warpPlasmaConsumed * throttle * TimeWarp.fixedDeltaTime) {
                     percentCharged -= (warpPlasmaConsumed * throttle * TimeWarp.fixedDeltaTime);
                 }
 
