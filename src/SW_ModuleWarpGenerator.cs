@@ -433,7 +433,7 @@ namespace TrekDrive
         public void Disengage()
         {
             if (orbitMode){
-                var isat = ship.orbit.referenceBody;
+                var orbitBody = ship.orbit.referenceBody;
 
                 // The ship goes on rails before its orbit is rewritten from state vectors, and
                 // comes off rails afterwards.
@@ -444,7 +444,7 @@ namespace TrekDrive
                 // directed opposite the ship's forward vector.
                 Vector3d velocity = Vector3d.Normalize(-1 * ship.GetFwdVector()) * Math.Sqrt(ship.orbit.referenceBody.gravParameter / Vector3d.Magnitude(position));
 
-                ship.orbit.UpdateFromStateVectors(position, velocity, isat, HighLogic.CurrentGame.UniversalTime);
+                ship.orbit.UpdateFromStateVectors(position, velocity, orbitBody, HighLogic.CurrentGame.UniversalTime);
                 ship.GoOffRails();
             }
         }
